@@ -312,5 +312,11 @@ namespace VirtualPanel_II
 
             return (bSent);
         }
+
+        public override bool ClearCompressorData()
+        {
+            rawData = new Byte[100];
+            return true;
+        }
     }
 }

@@ -157,6 +157,12 @@ namespace VirtualPanel_II
             return (bSent);
         }
 
+        public override bool ClearCompressorData()
+        {
+            rawData = new Byte[100];
+            return true;
+        }
+
         private void SendCommand(byte[] Command, int length)
         {
             lock (m_conversationLock)
