@@ -42,6 +42,7 @@ namespace VirtualPanel_II
                 if (value)
                 {
                     m_strLoggingFileName = string.Format("VP_LOG_{0:yyMMddhhmmss}.csv", DateTime.Now);
+                    m_fiLoggingFile = null;
                     m_bDoLogging = true;
                 }
                 else
