@@ -219,7 +219,7 @@ namespace Stubs
                     port.Write(reply, 0, reply.Length);
                 }
             }
-            catch (Exception) when (!port.IsOpen)
+            catch (Exception e) when (e is ObjectDisposedException || !port.IsOpen)
             {
                 // the port was closed
             }
@@ -305,7 +305,7 @@ namespace Stubs
                     }
                 }
             }
-            catch (Exception) when (!port.IsOpen)
+            catch (Exception e) when (e is ObjectDisposedException || !port.IsOpen)
             {
                 // the port was closed
             }
