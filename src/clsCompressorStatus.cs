@@ -13,7 +13,9 @@ namespace VirtualPanel_II
         public double Oil = 0;			//Float 32 Bit
         public double Helium = 0;		//Float 32 Bit
         public double LowPressure = 0;	//Float 32 Bit
+        public double LowPressureAverage = 0;	//Float 32 Bit
         public double HighPressure = 0;	//Float 32 Bit
+        public double HighPressureAverage = 0;	//Float 32 Bit
         public double DeltaPressure = 0;//Float 32 Bit
         public double MotorCurrent = 0;	//Float 32 Bit
         public double HoursOfOperation = 0;	//Float 32 Bit

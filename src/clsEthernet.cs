@@ -55,6 +55,7 @@ namespace VirtualPanel_II
 
             if ((null != rawData) && (67 < rawData.Length))
             {
+                bRunning = true;    // the status registers were read
                 #region Status
                 byteTemp[3] = 0;
                 byteTemp[2] = 0;
@@ -156,7 +157,7 @@ namespace VirtualPanel_II
                 byteTemp[0] = rawData[33];
                 value = clsHandy.BAToSingle(byteTemp, 0);
 
-                statusHolder.LowPressure = value;
+                statusHolder.LowPressureAverage = value;
 
                 byteTemp[3] = rawData[38];
                 byteTemp[2] = rawData[39];
@@ -172,7 +173,7 @@ namespace VirtualPanel_II
                 byteTemp[0] = rawData[41];
                 value = clsHandy.BAToSingle(byteTemp, 0);
 
-                statusHolder.HighPressure = value;
+                statusHolder.HighPressureAverage = value;
 
                 byteTemp[3] = rawData[46];
                 byteTemp[2] = rawData[47];
@@ -297,6 +298,7 @@ namespace VirtualPanel_II
             byteTemp[0] = ((Byte)0);
             byteTemp[1] = ((Byte)1);
             m_ModbusTCP.WriteSingleRegister((UInt16)0x03e7, (Byte)1, (UInt16)1, byteTemp);
+            bSent = true;
 
             return (bSent);
         }
@@ -309,6 +311,7 @@ namespace VirtualPanel_II
             byteTemp[0] = ((Byte)0);
             byteTemp[1] = ((Byte)255);
             m_ModbusTCP.WriteSingleRegister((UInt16)0x03e7, (Byte)1, (UInt16)1, byteTemp);
+            bSent = true;
 
             return (bSent);
         }

@@ -28,7 +28,7 @@ namespace VirtualPanel_II
         {
             get
             {
-                return (m_oPort.IsOpen);
+                return (null != m_oPort && m_oPort.IsOpen);
             }
         }
 
@@ -57,7 +57,10 @@ namespace VirtualPanel_II
 
         public override bool Disconnect()
         {
-            m_oPort.Close();
+            if (null != m_oPort)
+            {
+                m_oPort.Close();
+            }
             return true;
         }
 
@@ -66,6 +69,7 @@ namespace VirtualPanel_II
             bool bRunning = false;
             if (m_oPort.IsOpen)
             {
+                bRunning = true;    // until a query gets no good reply
                 byte[] byteOutgoing;
                 byte[] byteIncoming;
                 #region Temp
@@ -75,28 +79,28 @@ namespace VirtualPanel_II
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.CoolantIn = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { }
+                catch (System.Exception ex) { bRunning = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPCoolantOut(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.CoolantOut = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { }
+                catch (System.Exception ex) { bRunning = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPOil(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.Oil = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { }
+                catch (System.Exception ex) { bRunning = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPHelium(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.Helium = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { }
+                catch (System.Exception ex) { bRunning = false; }
                 #endregion
 
                 #region Pressure
@@ -106,14 +110,14 @@ namespace VirtualPanel_II
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.HighPressure = SMDPExtractTempOrPressure(ref byteIncoming) / 10;
                 }
-                catch (System.Exception ex) { }
+                catch (System.Exception ex) { bRunning = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPLowPressure(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.LowPressure = SMDPExtractTempOrPressure(ref byteIncoming) / 10;
                 }
-                catch (System.Exception ex) { }
+                catch (System.Exception ex) { bRunning = false; }
                 #endregion
 
                 #region Other Info
@@ -123,7 +127,7 @@ namespace VirtualPanel_II
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.MotorCurrent = SMDPExtractTempOrPressure(ref byteIncoming);
                 }
-                catch (System.Exception ex) { }
+                catch (System.Exception ex) { bRunning = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPCompressorStatus(ID));
@@ -131,7 +135,7 @@ namespace VirtualPanel_II
                     statusHolder.Running = SMDPExtractBool(ref byteIncoming);
                     statusHolder.OperatingState = statusHolder.Running ? 3 : 0; // Running = 3  Off = 0
                 }
-                catch (System.Exception ex) { } 
+                catch (System.Exception ex) { bRunning = false; }
                 #endregion
             }
             return (bRunning);
@@ -143,6 +147,7 @@ namespace VirtualPanel_II
 
             byte[] byteOutgoing = SMDPWrapper(SMDPCompressorON(m_iID));
             SendCommand(byteOutgoing, byteOutgoing.Length);
+            bSent = true;
 
             return (bSent);
         }
@@ -153,6 +158,7 @@ namespace VirtualPanel_II
 
             byte[] byteOutgoing = SMDPWrapper(SMDPCompressorOFF(m_iID));
             SendCommand(byteOutgoing, byteOutgoing.Length);
+            bSent = true;
 
             return (bSent);
         }
@@ -388,12 +394,12 @@ namespace VirtualPanel_II
             Single lTemp = 0;
             try
             {
-                lTemp = 0x10000 * theData[6];
-                lTemp += 0x1000 * theData[7];
+                lTemp = 0x1000000 * theData[6];
+                lTemp += 0x10000 * theData[7];
                 lTemp += 0x100 * theData[8];
                 lTemp += theData[9];
             }
-            catch (System.Exception ex) { }
+            catch (System.Exception ex) { throw (new FormatException("Missing SMDP data bytes", ex)); }
             return (lTemp);
         }
 
@@ -404,7 +410,7 @@ namespace VirtualPanel_II
             {
                 bTemp = (0 < theData[9]) ? true : false;
             }
-            catch (System.Exception ex) { }
+            catch (System.Exception ex) { throw (new FormatException("Missing SMDP data bytes", ex)); }
             return (bTemp);
         }
 

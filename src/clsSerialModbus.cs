@@ -69,7 +69,7 @@ namespace VirtualPanel_II
             uint uValue;
             byte[] byteTemp = new byte[4];
 
-            m_ModbusRTU.ReadInputRegisters((Byte)ID, (Byte)1, (UInt16)35, ref rawData);
+            bRunning = m_ModbusRTU.ReadInputRegisters((Byte)ID, (Byte)1, (UInt16)35, ref rawData);
 
 
                 #region Status
@@ -173,7 +173,7 @@ namespace VirtualPanel_II
                 byteTemp[0] = rawData[33];
                 value = clsHandy.BAToSingle(byteTemp, 0);
 
-                statusHolder.LowPressure = value;
+                statusHolder.LowPressureAverage = value;
 
                 byteTemp[3] = rawData[38];
                 byteTemp[2] = rawData[39];
@@ -189,7 +189,7 @@ namespace VirtualPanel_II
                 byteTemp[0] = rawData[41];
                 value = clsHandy.BAToSingle(byteTemp, 0);
 
-                statusHolder.HighPressure = value;
+                statusHolder.HighPressureAverage = value;
 
                 byteTemp[3] = rawData[46];
                 byteTemp[2] = rawData[47];
@@ -299,7 +299,7 @@ namespace VirtualPanel_II
                 byteTemp[0] = rawData[67];     // least significant byte
                 // convert from byte array to uint16
                 uValue = BitConverter.ToUInt16(byteTemp, 0);
-                statusHolder.HoursOfOperation = uValue;
+                statusHolder.PanelSerNumber = uValue;
                 #endregion
  
 
@@ -313,7 +313,7 @@ namespace VirtualPanel_II
             Byte[] byteTemp = new Byte[2];
             byteTemp[0] = ((Byte)0);
             byteTemp[1] = ((Byte)1);
-            m_ModbusRTU.WriteSingleRegister((Byte)m_iID, (Byte)1, byteTemp);
+            bSent = m_ModbusRTU.WriteSingleRegister((Byte)m_iID, (Byte)1, byteTemp);
 
             return (bSent);
         }
@@ -325,7 +325,7 @@ namespace VirtualPanel_II
             Byte[] byteTemp = new Byte[2];
             byteTemp[0] = ((Byte)0);
             byteTemp[1] = ((Byte)0xff);
-            m_ModbusRTU.WriteSingleRegister((Byte)m_iID, (Byte)1, byteTemp);
+            bSent = m_ModbusRTU.WriteSingleRegister((Byte)m_iID, (Byte)1, byteTemp);
 
             return (bSent);
         }

@@ -46,7 +46,7 @@ namespace ModbusRTU
     #region Private member variables.
     private static ushort _timeout = 500;
     private static ushort _refresh = 10;
-    private static bool _connected = false;
+    private bool _connected = false;
     private SerialPort _thePort;
     private byte[] tcpSynClBuffer = new byte[2048];
 
@@ -81,6 +81,11 @@ namespace ModbusRTU
       set 
       {
         _timeout = value;
+        if (_thePort != null)
+        {
+          _thePort.WriteTimeout = _timeout;
+          _thePort.ReadTimeout = _timeout;
+        }
       }
     }
 
@@ -114,9 +119,10 @@ namespace ModbusRTU
           /* Attempt to connect to serial port */
           try
           {
+            disconnect();
             _thePort = new SerialPort(commPort, baud);
-            _thePort.WriteTimeout = 100;
-            _thePort.ReadTimeout = 100;
+            _thePort.WriteTimeout = _timeout;
+            _thePort.ReadTimeout = _timeout;
             _thePort.Open();
             _connected = true;
           }
@@ -235,7 +241,7 @@ namespace ModbusRTU
 
         // declare variables:
         byte[] message = new byte[8];
-        byte[] retVal = new byte[4 + numberOfInputs * 2];
+        byte[] retVal = new byte[5 + (numberOfInputs + 7) / 8];
 
         BuildMessage(unit, fctReadDiscreteInputs, startAddress, numberOfInputs, ref message);
         

@@ -25,7 +25,9 @@ namespace Stubs
         public double Oil = 0;
         public double Helium = 0;
         public double LowPressure = 0;
+        public double LowPressureAverage = 0;
         public double HighPressure = 0;
+        public double HighPressureAverage = 0;
         public double DeltaPressure = 0;
         public double MotorCurrent = 0;
         public double HoursOfOperation = 0;
@@ -75,8 +77,8 @@ namespace Stubs
         // Input register at a Modbus address (address 1 is the first); a float takes two, low 16 bits first
         private ushort Register(int address)
         {
-            double[] floats = { Warnings, Alarms, CoolantIn, CoolantOut, Oil, Helium, LowPressure, LowPressure,
-                                HighPressure, HighPressure, DeltaPressure, MotorCurrent, HoursOfOperation };
+            double[] floats = { Warnings, Alarms, CoolantIn, CoolantOut, Oil, Helium, LowPressure, LowPressureAverage,
+                                HighPressure, HighPressureAverage, DeltaPressure, MotorCurrent, HoursOfOperation };
             if (address == 1) return (ushort)OperatingState;
             if (address == 2) return (ushort)(Running ? 1 : 0);
             if (address >= 3 && address <= 28)
