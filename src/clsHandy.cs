@@ -19,10 +19,10 @@ namespace VirtualPanel_II
                 try
                 {
                     String strTestFile = String.Concat(thePath, "\\test.mps");
-                    System.IO.StreamWriter tester = new System.IO.StreamWriter(strTestFile);
-
-                    tester.WriteLine("Over the rugged rock, a ragged rascal ran.");
-                    tester.Close();
+                    using (System.IO.StreamWriter tester = new System.IO.StreamWriter(strTestFile))
+                    {
+                        tester.WriteLine("Over the rugged rock, a ragged rascal ran.");
+                    }
 
                     System.IO.File.Delete(strTestFile);
                     bWriteSuccess = true;

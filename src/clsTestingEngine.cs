@@ -41,7 +41,7 @@ namespace VirtualPanel_II
             {
                 if (value)
                 {
-                    m_strLoggingFileName = string.Format("VP_LOG_{0:yyMMddhhmmss}.csv", DateTime.Now);
+                    m_strLoggingFileName = string.Format("VP_LOG_{0:yyMMddHHmmss}.csv", DateTime.Now);
                     m_fiLoggingFile = null;
                     m_bDoLogging = true;
                 }
@@ -111,7 +111,7 @@ namespace VirtualPanel_II
 
         public static void main(object threadData)
         {
-            clsComms pressureController;
+            clsComms pressureController = null;
             GiveFeedback("Entered Testing Thread", MessageUgency.General);
             clsConnectionInformation theConnectionInformation = (clsConnectionInformation)threadData;
             try
@@ -159,7 +159,14 @@ namespace VirtualPanel_II
                         bool aBool = pressureController.GetCompressorInfo(ref theCompressorStatus, theConnectionInformation.ID);
 
                         //Set urgency as appropriate
-                        DecideMessageFromStatusData(theCompressorStatus);
+                        if (aBool)
+                        {
+                            DecideMessageFromStatusData(theCompressorStatus);
+                        }
+                        else
+                        {
+                            GiveFeedback("The compressor did not answer", MessageUgency.Warning);
+                        }
 
                         //Can only turn the compressor on or off if we can talk to it
                         if (m_bTurnCompressorOffSiganl)
@@ -174,50 +181,37 @@ namespace VirtualPanel_II
                         }
 
                         //Let listeners know about our new data
-                        if (null != CompressorStatus)
+                        if (aBool && (null != CompressorStatus))
                         {
                             CompressorStatus(null, theCompressorStatus);
                         }
 
                         pressureController.Disconnect();
-                        
-                        while (theWatch.ElapsedMilliseconds < 500)
-                        {
-                            System.Threading.Thread.Sleep(1);
-                        }
 
                         //If we should log in this iteration (because an interval passed), log
                         i++;
                         if (i >= (m_iLoggingInterval * 2))  //We loop every half second so take double to keep units of seconds
                         {
                             i = 0;
-                            if (m_bDoLogging)
+                            if (aBool && m_bDoLogging)
                             {
                                 //LOGGING
                                 LogTheData(theCompressorStatus);
                             }
                         }
                     }
+
+                    while (theWatch.ElapsedMilliseconds < 500)
+                    {
+                        System.Threading.Thread.Sleep(1);
+                    }
                 }
                 GiveFeedback("Currently no connection", MessageUgency.General);
                 pressureController = null;
-
-                //Let the listeners know the stuff is ended
-                if (null != TestLoopEnded)
-                {
-                    TestLoopEnded(null);
-                }
-
             }
             catch (UnauthorizedAccessException)
             {
                 GiveFeedback("Another program has control of that port!", MessageUgency.Warning);
-                
-                //Let the listeners know the stuff is ended
-                if (null != TestLoopEnded)
-                {
-                    TestLoopEnded(null);
-                }
 
                 //Set the connection class variable to null;
                 pressureController = null;
@@ -225,6 +219,18 @@ namespace VirtualPanel_II
             catch (Exception theException)
             {
                 GiveFeedback("Error: " + theException.Message, MessageUgency.Urgent);
+
+                //Close what the failed pass left open (a port that went away may throw again)
+                try
+                {
+                    if (null != pressureController)
+                    {
+                        pressureController.Disconnect();
+                    }
+                }
+                catch (Exception)
+                {
+                }
             }
 
             //Let the listeners know the stuff is ended
@@ -323,7 +329,7 @@ namespace VirtualPanel_II
                         strState = "Uh oh....";
                         break;
                 }
-                sw.WriteLine("{0:yyyy-MM-dd hh:mm:ss},{1:0.00},{2:0.00},{3:0.00},{4:0.00},{5:0.00},{6:0.00},{7:0.00},{8:0.00}",
+                sw.WriteLine("{0:yyyy-MM-dd HH:mm:ss},{1:0.00},{2:0.00},{3:0.00},{4:0.00},{5:0.00},{6:0.00},{7:0.00},{8:0.00}",
                     DateTime.Now,
                     theStatus.LowPressure,
                     theStatus.HighPressure,
