@@ -154,11 +154,16 @@ namespace VirtualPanel_II
                     this.btnOn.IsEnabled = true;
                     this.btnOn.Opacity = 1;
 
+                    clsTestingEngine.Message -= clsTestingEngine_Message;
                     clsTestingEngine.Message += new VirtualPanel_II.clsTestingEngine.MessageEventHandler(clsTestingEngine_Message);
+                    clsTestingEngine.ResetUrgency -= clsTestingEngine_ResetUrgency;
                     clsTestingEngine.ResetUrgency += new VirtualPanel_II.clsTestingEngine.GeneralEventHandler(clsTestingEngine_ResetUrgency);
+                    clsTestingEngine.CompressorStatus -= this.ClsTestingEngine_CompressorStatus;
                     clsTestingEngine.CompressorStatus += new VirtualPanel_II.clsTestingEngine.CompressorStatusEventHandler(this.ClsTestingEngine_CompressorStatus);
+                    clsTestingEngine.TestLoopEnded -= this.ClsTestingEngine_TestLoopEnded;
                     clsTestingEngine.TestLoopEnded += new VirtualPanel_II.clsTestingEngine.GeneralEventHandler(this.ClsTestingEngine_TestLoopEnded);
                     // All switches and buttons will eventually have their disabled state controlled by the test engine
+                    clsTestingEngine.ControlButtonsEnableState -= this.ClsTestingEngine_ControlButtonsEnableState;
                     clsTestingEngine.ControlButtonsEnableState += new VirtualPanel_II.clsTestingEngine.ControlButtonsEnableStateHandler(this.ClsTestingEngine_ControlButtonsEnableState);
 
                     // Start the test loop
@@ -402,8 +407,8 @@ namespace VirtualPanel_II
             // Save the comm settings
             SaveCommSettings(ref NewXmlDoc);
 
-            // Generate the appropriate path to the settings file, next to the application
-            string strWorkingDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\VirtualPanel_II.xml";
+            // Generate the appropriate path to the settings file, next to the application if we can write there (see RestoreSettingsFromXML)
+            string strWorkingDir = m_strXmlDir + "\\VirtualPanel_II.xml";
 
             NewXmlDoc.Save(strWorkingDir );
         }
@@ -520,7 +525,7 @@ namespace VirtualPanel_II
                     setIntervalCheckMark();
 
                     // Delete the %LocalSettings% copy of the file
-                    if( SavedSettingsXml.FullName != m_strXmlDir && SavedSettingsXml.Exists)
+                    if( SavedSettingsXml.DirectoryName != m_strXmlDir && SavedSettingsXml.Exists)
                     {
                         SavedSettingsXml.Delete();
                     }

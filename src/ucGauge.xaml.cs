@@ -78,8 +78,8 @@ namespace VirtualPanel_II
             {
                 for (int i = 0; 16 >= i; i++)
                 {
-                    double dValue = m_fRangeMax * i / 16;
-                    double dAngle = 205 - (dValue * 230 / m_fRangeMax);
+                    double dValue = m_fRangeMin + (m_fRangeMax - m_fRangeMin) * i / 16;
+                    double dAngle = 205 - ((dValue - m_fRangeMin) * 230 / (m_fRangeMax - m_fRangeMin));
                     Line theTick = new Line();
 
                     theTick.X2 = this.Width / 2 + XfromPolar(150, dAngle);
@@ -107,8 +107,8 @@ namespace VirtualPanel_II
 
                 for (int i = 0; 8 >= i; i++)
                 {
-                    double dValue = (m_fRangeMax * i) / 8;
-                    double dAngle = 205 - (dValue * 230 / m_fRangeMax);
+                    double dValue = m_fRangeMin + ((m_fRangeMax - m_fRangeMin) * i) / 8;
+                    double dAngle = 205 - ((dValue - m_fRangeMin) * 230 / (m_fRangeMax - m_fRangeMin));
                     Line theTick = new Line();
 
                     theTick.X2 = this.Width / 2 + XfromPolar(80, dAngle);
@@ -144,7 +144,7 @@ namespace VirtualPanel_II
 
         private void MoveNeedle(float pressure, ref Polygon theNeedle)
         {
-            double dAngle = 205 - (pressure * 230 / m_fRangeMax);
+            double dAngle = 205 - ((pressure - m_fRangeMin) * 230 / (m_fRangeMax - m_fRangeMin));
             Point thePoint = theNeedle.Points[2];
             thePoint.X = this.Width / 2 + XfromPolar(135, dAngle);
             thePoint.Y = this.Height / 2 - YfromPolar(135, dAngle);
@@ -162,7 +162,7 @@ namespace VirtualPanel_II
 
         private void MoveDeltaNeedle(float pressure, ref Polygon theNeedle)
         {
-            double dAngle = 205 - (pressure * 230 / m_fRangeMax);
+            double dAngle = 205 - ((pressure - m_fRangeMin) * 230 / (m_fRangeMax - m_fRangeMin));
             Point thePoint = theNeedle.Points[2];
             thePoint.X = this.Width / 2 + XfromPolar(60, dAngle);
             thePoint.Y = this.Height * 4 / 5 - YfromPolar(60, dAngle);
@@ -206,7 +206,7 @@ namespace VirtualPanel_II
 
         private void rootCanvas_Loaded(object sender, RoutedEventArgs e)
         {
-            DrawTicks();
+            RangeMax = m_fRangeMax;     // Draws the ticks again, removing any drawn before
         }
     }
 }

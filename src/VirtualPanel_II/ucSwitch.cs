@@ -43,6 +43,7 @@ namespace VirtualPanel_II
         private void all_MouseUp(object sender, MouseButtonEventArgs e)
         {
             m_bValue = !m_bValue;
+            NotifyPropertyChanged("Value");
             fireToggleEvent();
             e.Handled = true; // avoid multiple raise events in layered UI elements
         }
@@ -65,7 +66,7 @@ namespace VirtualPanel_II
             if ( null != Toggled )
             {
                 EventArgs args = new EventArgs();
-                Toggled( new object(), args );
+                Toggled( this, args );
             }
 
             updateUI();
