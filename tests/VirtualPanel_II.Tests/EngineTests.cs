@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -27,8 +28,8 @@ namespace VirtualPanel_II.Tests
             return new Compressor
             {
                 OperatingState = 15, CoolantIn = 21.5, CoolantOut = 26.5, Oil = 38.5, Helium = 49.5,
-                LowPressure = 95.5, HighPressure = 290.5, DeltaPressure = 195, MotorCurrent = 12.75,
-                PressureScale = 1, TempScale = 2
+                LowPressure = 95.5, LowPressureAverage = 95, HighPressure = 290.5, HighPressureAverage = 290,
+                DeltaPressure = 195, MotorCurrent = 12.75, HoursOfOperation = 1234.5, PressureScale = 1, TempScale = 2
             };
         }
 
@@ -152,9 +153,12 @@ namespace VirtualPanel_II.Tests
             Assert.Equal(38.5, status.Oil);
             Assert.Equal(49.5, status.Helium);
             Assert.Equal(95.5, status.LowPressure);
+            Assert.Equal(95, status.LowPressureAverage);
             Assert.Equal(290.5, status.HighPressure);
+            Assert.Equal(290, status.HighPressureAverage);
             Assert.Equal(195, status.DeltaPressure);
             Assert.Equal(12.75, status.MotorCurrent);
+            Assert.Equal(1234.5, status.HoursOfOperation);
             Assert.Equal(1, status.PressureScale);
             Assert.Equal(2, status.TempScale);
         }
@@ -181,14 +185,53 @@ namespace VirtualPanel_II.Tests
             AssertStartStop(seen, compressor);
         }
 
+        // The far end answers a read of eight discrete inputs: id 16, function 2, one byte (inputs 1 and 3 on), CRC
+        [Fact]
+        public void SerialModbus_ReadDiscreteInputs_TakesTheOneByteReply()
+        {
+            byte[] values = new byte[1];
+            bool read = false;
+            WithSerialCompressor(port =>
+            {
+                for (int i = 0; i < 8; i++)
+                {
+                    port.ReadByte();
+                }
+                port.Write(new byte[] { 0x10, 0x02, 0x01, 0x05, 0x64, 0xB7 }, 0, 6);
+            }, () =>
+            {
+                ModbusRTU.MasterRTU master = new ModbusRTU.MasterRTU(PanelPort, 115200);
+                read = master.ReadDiscreteInputs(16, 0, 8, ref values);
+                master.disconnect();
+            });
+
+            Assert.True(read);
+            Assert.Equal(0x05, values[0]);
+        }
+
+        [Fact]
+        public void Serial_PortNotThere_TriesAgainEveryHalfSecond()
+        {
+            clsConnectionInformation connectionInfo = Serial(false);
+            connectionInfo.CommPort = "/dev/ttyS-none";
+            TimeSpan cpuBefore = Process.GetCurrentProcess().TotalProcessorTime;
+            Task.Delay(2000).ContinueWith(t => clsTestingEngine.TestThreadActive = false);
+            RunEngine(connectionInfo, status => true);
+
+            TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime - cpuBefore;
+            Assert.True(cpu < TimeSpan.FromSeconds(1), "main spun for " + cpu);
+        }
+
         [Fact]
         public void SerialSMDP_ReadsTheCompressorInFahrenheitAndStartsAndStopsIt()
         {
             Compressor compressor = Readings();
+            compressor.CoolantIn = -1.5;
             List<clsCompressorStatus> seen = null;
+            Assert.False(new clsSMDP(Serial(true)).IsConnected);
             WithSerialCompressor(port => compressor.ServeSmdp(port, 16), () => seen = ReadStartStop(Serial(true)));
 
-            Assert.Equal(70.7, seen[0].CoolantIn, 3);
+            Assert.Equal(29.3, seen[0].CoolantIn, 3);
             Assert.Equal(79.7, seen[0].CoolantOut, 3);
             Assert.Equal(101.3, seen[0].Oil, 3);
             Assert.Equal(121.1, seen[0].Helium, 3);
@@ -197,6 +240,32 @@ namespace VirtualPanel_II.Tests
             Assert.Equal(13, seen[0].MotorCurrent);
             Assert.Equal(OperatingState.OSReady_To_Start, seen[0].OperatingState);
             AssertStartStop(seen, compressor);
+        }
+
+        [Fact]
+        public void SerialSMDP_NoAnswer_WarnsAndReportsNoReadings()
+        {
+            int statuses = 0;
+            List<clsMessageEventArgs> messages = null;
+            clsTestingEngine.MessageEventHandler stopOnWarning = (sender, e) =>
+            {
+                if (e.Urgency == MessageUgency.Warning)
+                {
+                    clsTestingEngine.TestThreadActive = false;
+                }
+            };
+            clsTestingEngine.Message += stopOnWarning;
+            try
+            {
+                WithSerialCompressor(port => { }, () => messages = RunEngine(Serial(true), status => ++statuses > 0));
+            }
+            finally
+            {
+                clsTestingEngine.Message -= stopOnWarning;
+            }
+
+            Assert.Equal(0, statuses);
+            Assert.Contains(messages, m => m.Urgency == MessageUgency.Warning && m.Message == "The compressor did not answer");
         }
 
         [Fact]
