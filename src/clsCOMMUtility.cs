@@ -9,7 +9,7 @@ namespace VirtualPanel_II
         UNKNOWN
     }
 
-    public enum MessageUgency
+    public enum MessageUrgency
     {
         General,
         Warning,

@@ -4,10 +4,10 @@ namespace VirtualPanel_II
 {
     public class clsMessageEventArgs : EventArgs
     {
-        private MessageUgency m_eUrgency;
+        private MessageUrgency m_eUrgency;
         private string m_strMessage = "";
 
-        public clsMessageEventArgs(string theMessage, MessageUgency urgencyLevel)
+        public clsMessageEventArgs(string theMessage, MessageUrgency urgencyLevel)
         {
             m_strMessage = theMessage;
             m_eUrgency = urgencyLevel;
@@ -19,7 +19,7 @@ namespace VirtualPanel_II
             set { m_strMessage = value.Trim(); }
         }
 
-        public MessageUgency Urgency
+        public MessageUrgency Urgency
         {
             get { return m_eUrgency; }
             set { m_eUrgency = value; }

@@ -70,7 +70,7 @@ namespace VirtualPanel_II
                 }
                 else
                 {
-                    GiveFeedback("You don't have write access to that directory.", MessageUgency.Warning);
+                    GiveFeedback("You don't have write access to that directory.", MessageUrgency.Warning);
                 }
             }
         }
@@ -112,13 +112,13 @@ namespace VirtualPanel_II
         public static void main(object threadData)
         {
             clsComms pressureController = null;
-            GiveFeedback("Entered Testing Thread", MessageUgency.General);
+            GiveFeedback("Entered Testing Thread", MessageUrgency.General);
             clsConnectionInformation theConnectionInformation = (clsConnectionInformation)threadData;
             try
             {
                 System.Diagnostics.Stopwatch theWatch = new System.Diagnostics.Stopwatch();
                 theWatch.Start();
-                GiveFeedback("Attempting a connection", MessageUgency.General);
+                GiveFeedback("Attempting a connection", MessageUrgency.General);
                 int i = 0;  //Used in logging delay for example
                 while (m_bTestThreadActive)
                 {
@@ -165,7 +165,7 @@ namespace VirtualPanel_II
                         }
                         else
                         {
-                            GiveFeedback("The compressor did not answer", MessageUgency.Warning);
+                            GiveFeedback("The compressor did not answer", MessageUrgency.Warning);
                         }
 
                         //Can only turn the compressor on or off if we can talk to it
@@ -206,19 +206,19 @@ namespace VirtualPanel_II
                         System.Threading.Thread.Sleep(1);
                     }
                 }
-                GiveFeedback("Currently no connection", MessageUgency.General);
+                GiveFeedback("Currently no connection", MessageUrgency.General);
                 pressureController = null;
             }
             catch (UnauthorizedAccessException)
             {
-                GiveFeedback("Another program has control of that port!", MessageUgency.Warning);
+                GiveFeedback("Another program has control of that port!", MessageUrgency.Warning);
 
                 //Set the connection class variable to null;
                 pressureController = null;
             }
             catch (Exception theException)
             {
-                GiveFeedback("Error: " + theException.Message, MessageUgency.Urgent);
+                GiveFeedback("Error: " + theException.Message, MessageUrgency.Urgent);
 
                 //Close what the failed pass left open (a port that went away may throw again)
                 try
@@ -239,7 +239,7 @@ namespace VirtualPanel_II
                 TestLoopEnded(null);
             }
 
-            GiveFeedback("Exiting Testing Thread", MessageUgency.General);
+            GiveFeedback("Exiting Testing Thread", MessageUrgency.General);
         }
 
         #endregion
@@ -263,7 +263,7 @@ namespace VirtualPanel_II
         #region Private Methods
 
 
-        private static void GiveFeedback(string theMessage, MessageUgency urgencyLevel)
+        private static void GiveFeedback(string theMessage, MessageUrgency urgencyLevel)
         {
             if (null != Message)
             {
@@ -517,7 +517,7 @@ namespace VirtualPanel_II
                 {
                     strMessage = strMessage.Substring(0, strMessage.Length - 2);
                 }
-                GiveFeedback(strMessage, MessageUgency.Urgent);
+                GiveFeedback(strMessage, MessageUrgency.Urgent);
             }
             else if (0 > currentStatus.Warings)
             {
@@ -694,7 +694,7 @@ namespace VirtualPanel_II
                 {
                     strMessage = strMessage.Substring(0, strMessage.Length - 2);
                 }
-                GiveFeedback(strMessage, MessageUgency.Warning);
+                GiveFeedback(strMessage, MessageUrgency.Warning);
             }
             else
             {
@@ -741,7 +741,7 @@ namespace VirtualPanel_II
                         strState = "Uh oh....";
                         break;
                 }
-                GiveFeedback(strState, MessageUgency.General);
+                GiveFeedback(strState, MessageUrgency.General);
             }
 
         }

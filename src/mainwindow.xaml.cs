@@ -20,7 +20,7 @@ namespace VirtualPanel_II
     {
         #region MAIN WINDOW DEFINES
 
-        public delegate void GiveUserFeedbackDelegate(string TheMessage, MessageUgency Urgency);
+        public delegate void GiveUserFeedbackDelegate(string TheMessage, MessageUrgency Urgency);
         public delegate void SetSwitchEnableDelegate(ref ucSwitch theSwitch, bool newValue);
         public delegate void CompressorStatsUpdateDelegate(clsCompressorStatus statusData);
 
@@ -36,7 +36,7 @@ namespace VirtualPanel_II
         private clsConnectionInformation m_oConnectionData;
 
         // State of things NOW
-        private MessageUgency f_DisplayedFeedbackUgency;
+        private MessageUrgency m_eDisplayedFeedbackUrgency;
 
         #endregion
 
@@ -58,7 +58,7 @@ namespace VirtualPanel_II
             }
             catch (Exception Ex)
             {
-                GiveUserFeedback("MainWindow Constructor Error:" + Ex.Message, MessageUgency.Urgent);
+                GiveUserFeedback("MainWindow Constructor Error:" + Ex.Message, MessageUrgency.Urgent);
             }
         }
         #endregion
@@ -196,7 +196,7 @@ namespace VirtualPanel_II
             {
                 // Don't allow exceptions to leave this event handler. We can't shutdown the main window from here
 
-                GiveUserFeedback("swCommPort_Toggled Error: " + Ex.Message, MessageUgency.Urgent);
+                GiveUserFeedback("swCommPort_Toggled Error: " + Ex.Message, MessageUrgency.Urgent);
             }
         }
 
@@ -250,7 +250,7 @@ namespace VirtualPanel_II
             mnuCommSettings.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.MenuItem.ClickEvent));
         }
 
-        public void GiveUserFeedback(string TheMessage, MessageUgency Urgency)
+        public void GiveUserFeedback(string TheMessage, MessageUrgency Urgency)
         {
             if (!this.lblFeedback.Dispatcher.CheckAccess())
             {
@@ -263,11 +263,11 @@ namespace VirtualPanel_II
 
             switch (Urgency)
             {
-                case MessageUgency.Warning:
+                case MessageUrgency.Warning:
                     TheBackColor = System.Windows.Media.Colors.Yellow;
                     TheForeColor = System.Windows.Media.Colors.Black;
                     break;
-                case MessageUgency.Urgent:
+                case MessageUrgency.Urgent:
                     TheBackColor = System.Windows.Media.Colors.Red;
                     TheForeColor = System.Windows.Media.Colors.Black;
                     break;
@@ -278,7 +278,7 @@ namespace VirtualPanel_II
             }
  
             // Only take action if the new Urgency is more than what is displayed
-            if ((int)f_DisplayedFeedbackUgency < (int)Urgency || (f_DisplayedFeedbackUgency == MessageUgency.General))
+            if ((int)m_eDisplayedFeedbackUrgency < (int)Urgency || (m_eDisplayedFeedbackUrgency == MessageUrgency.General))
             {
                 // Set the Message 
                 this.lblFeedback.Background = new System.Windows.Media.SolidColorBrush(TheBackColor);
@@ -286,15 +286,15 @@ namespace VirtualPanel_II
                 this.lblFeedback.Text = TheMessage;
 
                 // Record that this feedback was displayed
-                f_DisplayedFeedbackUgency = Urgency;
+                m_eDisplayedFeedbackUrgency = Urgency;
             }
         }
 
         public void ResetFeeback()
         {
             // Easy. Just display a General message
-            this.f_DisplayedFeedbackUgency = MessageUgency.General;
-            GiveUserFeedback("", MessageUgency.General);
+            this.m_eDisplayedFeedbackUrgency = MessageUrgency.General;
+            GiveUserFeedback("", MessageUrgency.General);
         }
 
         public void CompressorStatsUpdate(clsCompressorStatus statusData)
@@ -532,13 +532,13 @@ namespace VirtualPanel_II
                 }
                 else
                 {
-                    GiveUserFeedback("We had problems trying to load previous settings", MessageUgency.Warning);
+                    GiveUserFeedback("We had problems trying to load previous settings", MessageUrgency.Warning);
                 }
             }
             catch (Exception)
             {
                 // Don't blow up the app because we can't restore the last settings
-                GiveUserFeedback("We had problems trying to load previous settings", MessageUgency.Warning);
+                GiveUserFeedback("We had problems trying to load previous settings", MessageUrgency.Warning);
             }
         }
 

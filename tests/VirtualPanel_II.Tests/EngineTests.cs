@@ -249,7 +249,7 @@ namespace VirtualPanel_II.Tests
             List<clsMessageEventArgs> messages = null;
             clsTestingEngine.MessageEventHandler stopOnWarning = (sender, e) =>
             {
-                if (e.Urgency == MessageUgency.Warning)
+                if (e.Urgency == MessageUrgency.Warning)
                 {
                     clsTestingEngine.TestThreadActive = false;
                 }
@@ -265,7 +265,7 @@ namespace VirtualPanel_II.Tests
             }
 
             Assert.Equal(0, statuses);
-            Assert.Contains(messages, m => m.Urgency == MessageUgency.Warning && m.Message == "The compressor did not answer");
+            Assert.Contains(messages, m => m.Urgency == MessageUrgency.Warning && m.Message == "The compressor did not answer");
         }
 
         [Fact]
@@ -284,14 +284,14 @@ namespace VirtualPanel_II.Tests
                 return polls == 3;
             }));
 
-            List<(string, MessageUgency)> decided = messages
-                .Where(m => m.Urgency != MessageUgency.General || m.Message == "Running Normally")
+            List<(string, MessageUrgency)> decided = messages
+                .Where(m => m.Urgency != MessageUrgency.General || m.Message == "Running Normally")
                 .Select(m => (m.Message, m.Urgency)).ToList();
-            Assert.Equal(new List<(string, MessageUgency)>
+            Assert.Equal(new List<(string, MessageUrgency)>
             {
-                ("Coolant In Low, Coolant In High", MessageUgency.Urgent),
-                ("Coolant Out Low, Coolant Out High", MessageUgency.Warning),
-                ("Running Normally", MessageUgency.General)
+                ("Coolant In Low, Coolant In High", MessageUrgency.Urgent),
+                ("Coolant Out Low, Coolant Out High", MessageUrgency.Warning),
+                ("Running Normally", MessageUrgency.General)
             }, decided);
         }
 
@@ -356,7 +356,7 @@ namespace VirtualPanel_II.Tests
                 clsTestingEngine.TestLoopEnded -= endedHandler;
             }
 
-            Assert.Contains(messages, m => m.Urgency == MessageUgency.Urgent && m.Message.StartsWith("Error: "));
+            Assert.Contains(messages, m => m.Urgency == MessageUrgency.Urgent && m.Message.StartsWith("Error: "));
             Assert.True(loopsEnded > 0);
         }
 
@@ -378,7 +378,7 @@ namespace VirtualPanel_II.Tests
 
             clsMessageEventArgs warning = Assert.Single(messages);
             Assert.Equal("You don't have write access to that directory.", warning.Message);
-            Assert.Equal(MessageUgency.Warning, warning.Urgency);
+            Assert.Equal(MessageUrgency.Warning, warning.Urgency);
             Assert.Equal(before, clsTestingEngine.LoggingDir);
         }
     }
