@@ -6,7 +6,7 @@ namespace VirtualPanel_II
     {
         public int OperatingState = 0;	//16 bit Operating State
         public bool Running = false;	//16 bit Compressor Running
-        public double Warings = 0;		//Float 32 Bit
+        public double Warnings = 0;		//Float 32 Bit
         public double Alarms = 0;		//Float 32 Bit
         public double CoolantIn = 0;	//Float 32 Bit
         public double CoolantOut = 0;	//Float 32 Bit

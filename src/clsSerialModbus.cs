@@ -95,7 +95,7 @@ namespace VirtualPanel_II
                 byteTemp[0] = rawData[5];
                 value = clsHandy.BAToSingle(byteTemp, 0);
 
-                statusHolder.Warings = (int)value;
+                statusHolder.Warnings = (int)value;
 
                 byteTemp[3] = rawData[10];
                 byteTemp[2] = rawData[11];

@@ -519,7 +519,7 @@ namespace VirtualPanel_II
                 }
                 GiveFeedback(strMessage, MessageUrgency.Urgent);
             }
-            else if (0 > currentStatus.Warings)
+            else if (0 > currentStatus.Warnings)
             {
                 //If we got here we just had a warning, so reset the state of the indicator
                 if (null != ResetUrgency)
@@ -528,7 +528,7 @@ namespace VirtualPanel_II
                 }
                 string strMessage = "";
                 double var = 0;
-                var = currentStatus.Warings;
+                var = currentStatus.Warnings;
                 if (-2147483648 >= var)
                 {
                     strMessage += "Idle Motor Current High, ";
