@@ -6,8 +6,8 @@ namespace VirtualPanel_II
     static class clsTestingEngine
     {
         private static bool m_bTestThreadActive = false;
-        private static bool m_bTurnCompressorOnSiganl = false;
-        private static bool m_bTurnCompressorOffSiganl = false;
+        private static bool m_bTurnCompressorOnSignal = false;
+        private static bool m_bTurnCompressorOffSignal = false;
         private static bool m_bDoLogging = false;
         private static string m_strLoggingFileName = "VP_LOG.csv";
         private static FileInfo m_fiLoggingFile;
@@ -169,15 +169,15 @@ namespace VirtualPanel_II
                         }
 
                         //Can only turn the compressor on or off if we can talk to it
-                        if (m_bTurnCompressorOffSiganl)
+                        if (m_bTurnCompressorOffSignal)
                         {
                             pressureController.DisableCompressor();
-                            m_bTurnCompressorOffSiganl = false;
+                            m_bTurnCompressorOffSignal = false;
                         }
-                        if (m_bTurnCompressorOnSiganl)
+                        if (m_bTurnCompressorOnSignal)
                         {
                             pressureController.EnableCompressor();
-                            m_bTurnCompressorOnSiganl = false;
+                            m_bTurnCompressorOnSignal = false;
                         }
 
                         //Let listeners know about our new data
@@ -249,12 +249,12 @@ namespace VirtualPanel_II
 
         public static void TurnTheCompressorON()
         {
-            m_bTurnCompressorOnSiganl = true;
+            m_bTurnCompressorOnSignal = true;
         }
 
         public static void TurnTheCompressorOFF()
         {
-            m_bTurnCompressorOffSiganl = true;
+            m_bTurnCompressorOffSignal = true;
         }
 
         #endregion

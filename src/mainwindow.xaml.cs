@@ -87,7 +87,7 @@ namespace VirtualPanel_II
             DlgNewSettings.Owner = this;
 
             // Hook up to be notified when comm settings are changed
-            DlgNewSettings.CommSettingsChanged += new wndSettings.CommSettingsChangedHander(CommSettingsWindow_CommSettingsChanged);
+            DlgNewSettings.CommSettingsChanged += new wndSettings.CommSettingsChangedHandler(CommSettingsWindow_CommSettingsChanged);
 
             DlgNewSettings.ShowDialog();
         }
@@ -229,7 +229,7 @@ namespace VirtualPanel_II
 
         private void clsTestingEngine_ResetUrgency(object sender)
         {
-            ResetFeeback();
+            ResetFeedback();
         }
 
         private void clsTestingEngine_Message(object sender, clsMessageEventArgs e)
@@ -290,7 +290,7 @@ namespace VirtualPanel_II
             }
         }
 
-        public void ResetFeeback()
+        public void ResetFeedback()
         {
             // Easy. Just display a General message
             this.m_eDisplayedFeedbackUrgency = MessageUrgency.General;

@@ -22,7 +22,7 @@ namespace VirtualPanel_II
 
         private void rootCanvas_Loaded(object sender, RoutedEventArgs e)
         {
-            updateLables();
+            updateLabels();
         }
 
         public float RangeMin
@@ -34,7 +34,7 @@ namespace VirtualPanel_II
             set
             {
                 m_fRangeMin = value;
-                updateLables();
+                updateLabels();
             }
         }
 
@@ -47,7 +47,7 @@ namespace VirtualPanel_II
             set
             {
                 m_fRangeMax = value;
-                updateLables();
+                updateLabels();
             }
         }
 
@@ -78,7 +78,7 @@ namespace VirtualPanel_II
             }
         }
 
-        private void updateLables()
+        private void updateLabels()
         {
             lblTemp0.Content = string.Format( "{0}°", m_fRangeMin );
             lblTemp1.Content = string.Format( "{0}°", m_fRangeMin + ((m_fRangeMax - m_fRangeMin) / 4) );

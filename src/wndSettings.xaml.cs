@@ -11,8 +11,8 @@ namespace VirtualPanel_II
     /// </summary>
     public partial class wndSettings : Window
     {
-        public delegate void CommSettingsChangedHander(object sender, clsConnectionInformation commInfo);
-        public event CommSettingsChangedHander CommSettingsChanged;
+        public delegate void CommSettingsChangedHandler(object sender, clsConnectionInformation commInfo);
+        public event CommSettingsChangedHandler CommSettingsChanged;
 
         public wndSettings()
         {
