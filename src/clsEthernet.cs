@@ -46,7 +46,7 @@ namespace VirtualPanel_II
 
         public override bool GetCompressorInfo(ref clsCompressorStatus statusHolder, int ID)
         {
-            bool bRunning = false;
+            bool bStatusRead = false;
             double value;
             uint uValue;
             byte[] byteTemp = new byte[4];
@@ -55,7 +55,7 @@ namespace VirtualPanel_II
 
             if ((null != rawData) && (67 < rawData.Length))
             {
-                bRunning = true;    // the status registers were read
+                bStatusRead = true;    // the status registers were read
                 #region Status
                 byteTemp[3] = 0;
                 byteTemp[2] = 0;
@@ -287,7 +287,7 @@ namespace VirtualPanel_II
                 #endregion
             }
 
-            return (bRunning);
+            return (bStatusRead);
         }
 
         public override bool EnableCompressor()

@@ -66,10 +66,10 @@ namespace VirtualPanel_II
 
         public override bool GetCompressorInfo(ref clsCompressorStatus statusHolder, int ID)
         {
-            bool bRunning = false;
+            bool bStatusRead = false;
             if (m_oPort.IsOpen)
             {
-                bRunning = true;    // until a query gets no good reply
+                bStatusRead = true;    // until a query gets no good reply
                 byte[] byteOutgoing;
                 byte[] byteIncoming;
                 #region Temp
@@ -79,28 +79,28 @@ namespace VirtualPanel_II
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.CoolantIn = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPCoolantOut(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.CoolantOut = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPOil(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.Oil = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPHelium(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.Helium = CtoF(SMDPExtractTempOrPressure(ref byteIncoming) / 10);
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 #endregion
 
                 #region Pressure
@@ -110,14 +110,14 @@ namespace VirtualPanel_II
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.HighPressure = SMDPExtractTempOrPressure(ref byteIncoming) / 10;
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPLowPressure(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.LowPressure = SMDPExtractTempOrPressure(ref byteIncoming) / 10;
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 #endregion
 
                 #region Other Info
@@ -127,7 +127,7 @@ namespace VirtualPanel_II
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.MotorCurrent = SMDPExtractTempOrPressure(ref byteIncoming);
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 try
                 {
                     byteOutgoing = SMDPWrapper(SMDPCompressorStatus(ID));
@@ -135,10 +135,10 @@ namespace VirtualPanel_II
                     statusHolder.Running = SMDPExtractBool(ref byteIncoming);
                     statusHolder.OperatingState = statusHolder.Running ? 3 : 0; // Running = 3  Off = 0
                 }
-                catch (System.Exception ex) { bRunning = false; }
+                catch (System.Exception ex) { bStatusRead = false; }
                 #endregion
             }
-            return (bRunning);
+            return (bStatusRead);
         }
 
         public override bool EnableCompressor()

@@ -64,12 +64,12 @@ namespace VirtualPanel_II
 
         public override bool GetCompressorInfo(ref clsCompressorStatus statusHolder, int ID)
         {
-            bool bRunning = false;
+            bool bStatusRead = false;
             double value;
             uint uValue;
             byte[] byteTemp = new byte[4];
 
-            bRunning = m_ModbusRTU.ReadInputRegisters((Byte)ID, (Byte)1, (UInt16)35, ref rawData);
+            bStatusRead = m_ModbusRTU.ReadInputRegisters((Byte)ID, (Byte)1, (UInt16)35, ref rawData);
 
 
                 #region Status
@@ -303,7 +303,7 @@ namespace VirtualPanel_II
                 #endregion
  
 
-            return (bRunning);
+            return (bStatusRead);
         }
 
         public override bool EnableCompressor()

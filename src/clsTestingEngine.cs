@@ -156,10 +156,10 @@ namespace VirtualPanel_II
                         }
                         //Get information about the compressor
                         clsCompressorStatus theCompressorStatus = new clsCompressorStatus();
-                        bool aBool = pressureController.GetCompressorInfo(ref theCompressorStatus, theConnectionInformation.ID);
+                        bool bStatusRead = pressureController.GetCompressorInfo(ref theCompressorStatus, theConnectionInformation.ID);
 
                         //Set urgency as appropriate
-                        if (aBool)
+                        if (bStatusRead)
                         {
                             DecideMessageFromStatusData(theCompressorStatus);
                         }
@@ -181,7 +181,7 @@ namespace VirtualPanel_II
                         }
 
                         //Let listeners know about our new data
-                        if (aBool && (null != CompressorStatus))
+                        if (bStatusRead && (null != CompressorStatus))
                         {
                             CompressorStatus(null, theCompressorStatus);
                         }
@@ -193,7 +193,7 @@ namespace VirtualPanel_II
                         if (i >= (m_iLoggingInterval * 2))  //We loop every half second so take double to keep units of seconds
                         {
                             i = 0;
-                            if (aBool && m_bDoLogging)
+                            if (bStatusRead && m_bDoLogging)
                             {
                                 //LOGGING
                                 LogTheData(theCompressorStatus);
