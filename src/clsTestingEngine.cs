@@ -349,168 +349,166 @@ namespace VirtualPanel_II
             if (0 > currentStatus.Alarms)
             {
                 string strMessage = "";
-                double var = 0;
-
-                var = currentStatus.Alarms;
-                if (-2147483648 >= var)
+                double dRemaining = currentStatus.Alarms;
+                if (-2147483648 >= dRemaining)
                 {
                     strMessage += "Idle Motor Current High, ";
-                    var -= -2147483648;
+                    dRemaining -= -2147483648;
                 }
-                if (-1073741824 >= var)
+                if (-1073741824 >= dRemaining)
                 {
                     strMessage += "Inverter Comm Loss, ";
-                    var -= -1073741824;
+                    dRemaining -= -1073741824;
                 }
-                if (-536870912 >= var)
+                if (-536870912 >= dRemaining)
                 {
                     strMessage += "Driver Comm Loss, ";
-                    var -= -536870912;
+                    dRemaining -= -536870912;
                 }
-                if (-268435456 >= var)
+                if (-268435456 >= dRemaining)
                 {
                     strMessage += "Motor Current High, ";
-                    var -= -268435456;
+                    dRemaining -= -268435456;
                 }
-                if (-134217728 >= var)
+                if (-134217728 >= dRemaining)
                 {
                     strMessage += "Motor Current Sensor, ";
-                    var -= -134217728;
+                    dRemaining -= -134217728;
                 }
-                if (-67108864 >= var)
+                if (-67108864 >= dRemaining)
                 {
                     strMessage += "Low Pressure Sensor, ";
-                    var -= -67108864;
+                    dRemaining -= -67108864;
                 }
-                if (-33554432 >= var)
+                if (-33554432 >= dRemaining)
                 {
                     strMessage += "High Pressure Sensor, ";
-                    var -= -33554432;
+                    dRemaining -= -33554432;
                 }
-                if (-16777216 >= var)
+                if (-16777216 >= dRemaining)
                 {
                     strMessage += "Oil Sensor, ";
-                    var -= -16777216;
+                    dRemaining -= -16777216;
                 }
-                if (-8388608 >= var)
+                if (-8388608 >= dRemaining)
                 {
                     strMessage += "Helium Sensor, ";
-                    var -= -8388608;
+                    dRemaining -= -8388608;
                 }
-                if (-4194304 >= var)
+                if (-4194304 >= dRemaining)
                 {
                     strMessage += "Coolant Out Sensor, ";
-                    var -= -4194304;
+                    dRemaining -= -4194304;
                 }
-                if (-2097152 >= var)
+                if (-2097152 >= dRemaining)
                 {
                     strMessage += "Coolant In Sensor, ";
-                    var -= -2097152;
+                    dRemaining -= -2097152;
                 }
-                if (-1048576 >= var)
+                if (-1048576 >= dRemaining)
                 {
                     strMessage += "Cold Head Stall, ";
-                    var -= -1048576;
+                    dRemaining -= -1048576;
                 }
-                if (-524288 >= var)
+                if (-524288 >= dRemaining)
                 {
                     strMessage += "Cold Head Stall, ";
-                    var -= -524288;
+                    dRemaining -= -524288;
                 }
-                if (-262144 >= var)
+                if (-262144 >= dRemaining)
                 {
                     strMessage += "Static Pressure Low, ";
-                    var -= -262144;
+                    dRemaining -= -262144;
                 }
-                if (-131072 >= var)
+                if (-131072 >= dRemaining)
                 {
                     strMessage += "Static Pressure High, ";
-                    var -= -131072;
+                    dRemaining -= -131072;
                 }
-                if (-65536 >= var)
+                if (-65536 >= dRemaining)
                 {
                     strMessage += "Power Supply Error, ";
-                    var -= -65536;
+                    dRemaining -= -65536;
                 }
-                if (-32768 >= var)
+                if (-32768 >= dRemaining)
                 {
                     strMessage += "Three Phase Error, ";
-                    var -= -32768;
+                    dRemaining -= -32768;
                 }
-                if (-16384 >= var)
+                if (-16384 >= dRemaining)
                 {
                     strMessage += "Motor Current Low, ";
-                    var -= -16384;
+                    dRemaining -= -16384;
                 }
-                if (-8192 >= var)
+                if (-8192 >= dRemaining)
                 {
                     strMessage += "Delta Pressure Low, ";
-                    var -= -8192;
+                    dRemaining -= -8192;
                 }
-                if (-4096 >= var)
+                if (-4096 >= dRemaining)
                 {
                     strMessage += "Delta Pressure High, ";
-                    var -= -4096;
+                    dRemaining -= -4096;
                 }
-                if (-2048 >= var)
+                if (-2048 >= dRemaining)
                 {
                     strMessage += "High Pressure Low, ";
-                    var -= -2048;
+                    dRemaining -= -2048;
                 }
-                if (-1024 >= var)
+                if (-1024 >= dRemaining)
                 {
                     strMessage += "High Pressure High, ";
-                    var -= -1024;
+                    dRemaining -= -1024;
                 }
-                if (-512 >= var)
+                if (-512 >= dRemaining)
                 {
                     strMessage += "Low Pressure Low, ";
-                    var -= -512;
+                    dRemaining -= -512;
                 }
-                if (-256 >= var)
+                if (-256 >= dRemaining)
                 {
                     strMessage += "Low Pressure High, ";
-                    var -= -256;
+                    dRemaining -= -256;
                 }
-                if (-128 >= var)
+                if (-128 >= dRemaining)
                 {
                     strMessage += "Helium Low, ";
-                    var -= -128;
+                    dRemaining -= -128;
                 }
-                if (-64 >= var)
+                if (-64 >= dRemaining)
                 {
                     strMessage += "Helium High, ";
-                    var -= -64;
+                    dRemaining -= -64;
                 }
-                if (-32 >= var)
+                if (-32 >= dRemaining)
                 {
                     strMessage += "Oil Low, ";
-                    var -= -32;
+                    dRemaining -= -32;
                 }
-                if (-16 >= var)
+                if (-16 >= dRemaining)
                 {
                     strMessage += "Oil High, ";
-                    var -= -16;
+                    dRemaining -= -16;
                 }
-                if (-8 >= var)
+                if (-8 >= dRemaining)
                 {
                     strMessage += "Coolant Out Low, ";
-                    var -= -8;
+                    dRemaining -= -8;
                 }
-                if (-4 >= var)
+                if (-4 >= dRemaining)
                 {
                     strMessage += "Coolant Out High, ";
-                    var -= -4;
+                    dRemaining -= -4;
                 }
-                if (-2 >= var)
+                if (-2 >= dRemaining)
                 {
                     strMessage += "Coolant In Low, ";
-                    var -= -2;
+                    dRemaining -= -2;
                 }
-                if (-1 >= var)
+                if (-1 >= dRemaining)
                 {
                     strMessage += "Coolant In High, ";
-                    var -= -1;
+                    dRemaining -= -1;
                 }
                 //Get rid of the trailing comma and space
                 if (strMessage.Length > 2)
@@ -527,167 +525,166 @@ namespace VirtualPanel_II
                     ResetUrgency(null);
                 }
                 string strMessage = "";
-                double var = 0;
-                var = currentStatus.Warnings;
-                if (-2147483648 >= var)
+                double dRemaining = currentStatus.Warnings;
+                if (-2147483648 >= dRemaining)
                 {
                     strMessage += "Idle Motor Current High, ";
-                    var -= -2147483648;
+                    dRemaining -= -2147483648;
                 }
-                if (-1073741824 >= var)
+                if (-1073741824 >= dRemaining)
                 {
                     strMessage += "Inverter Comm Loss, ";
-                    var -= -1073741824;
+                    dRemaining -= -1073741824;
                 }
-                if (-536870912 >= var)
+                if (-536870912 >= dRemaining)
                 {
                     strMessage += "Driver Comm Loss, ";
-                    var -= -536870912;
+                    dRemaining -= -536870912;
                 }
-                if (-268435456 >= var)
+                if (-268435456 >= dRemaining)
                 {
                     strMessage += "Motor Current High, ";
-                    var -= -268435456;
+                    dRemaining -= -268435456;
                 }
-                if (-134217728 >= var)
+                if (-134217728 >= dRemaining)
                 {
                     strMessage += "Motor Current Sensor, ";
-                    var -= -134217728;
+                    dRemaining -= -134217728;
                 }
-                if (-67108864 >= var)
+                if (-67108864 >= dRemaining)
                 {
                     strMessage += "Low Pressure Sensor, ";
-                    var -= -67108864;
+                    dRemaining -= -67108864;
                 }
-                if (-33554432 >= var)
+                if (-33554432 >= dRemaining)
                 {
                     strMessage += "High Pressure Sensor, ";
-                    var -= -33554432;
+                    dRemaining -= -33554432;
                 }
-                if (-16777216 >= var)
+                if (-16777216 >= dRemaining)
                 {
                     strMessage += "Oil Sensor, ";
-                    var -= -16777216;
+                    dRemaining -= -16777216;
                 }
-                if (-8388608 >= var)
+                if (-8388608 >= dRemaining)
                 {
                     strMessage += "Helium Sensor, ";
-                    var -= -8388608;
+                    dRemaining -= -8388608;
                 }
-                if (-4194304 >= var)
+                if (-4194304 >= dRemaining)
                 {
                     strMessage += "Coolant Out Sensor, ";
-                    var -= -4194304;
+                    dRemaining -= -4194304;
                 }
-                if (-2097152 >= var)
+                if (-2097152 >= dRemaining)
                 {
                     strMessage += "Coolant In Sensor, ";
-                    var -= -2097152;
+                    dRemaining -= -2097152;
                 }
-                if (-1048576 >= var)
+                if (-1048576 >= dRemaining)
                 {
                     strMessage += "Cold Head Stall, ";
-                    var -= -1048576;
+                    dRemaining -= -1048576;
                 }
-                if (-524288 >= var)
+                if (-524288 >= dRemaining)
                 {
                     strMessage += "Cold Head Stall, ";
-                    var -= -524288;
+                    dRemaining -= -524288;
                 }
-                if (-262144 >= var)
+                if (-262144 >= dRemaining)
                 {
                     strMessage += "Static Pressure Low, ";
-                    var -= -262144;
+                    dRemaining -= -262144;
                 }
-                if (-131072 >= var)
+                if (-131072 >= dRemaining)
                 {
                     strMessage += "Static Pressure High, ";
-                    var -= -131072;
+                    dRemaining -= -131072;
                 }
-                if (-65536 >= var)
+                if (-65536 >= dRemaining)
                 {
                     strMessage += "Power Supply Error, ";
-                    var -= -65536;
+                    dRemaining -= -65536;
                 }
-                if (-32768 >= var)
+                if (-32768 >= dRemaining)
                 {
                     strMessage += "Three Phase Error, ";
-                    var -= -32768;
+                    dRemaining -= -32768;
                 }
-                if (-16384 >= var)
+                if (-16384 >= dRemaining)
                 {
                     strMessage += "Motor Current Low, ";
-                    var -= -16384;
+                    dRemaining -= -16384;
                 }
-                if (-8192 >= var)
+                if (-8192 >= dRemaining)
                 {
                     strMessage += "Delta Pressure Low, ";
-                    var -= -8192;
+                    dRemaining -= -8192;
                 }
-                if (-4096 >= var)
+                if (-4096 >= dRemaining)
                 {
                     strMessage += "Delta Pressure High, ";
-                    var -= -4096;
+                    dRemaining -= -4096;
                 }
-                if (-2048 >= var)
+                if (-2048 >= dRemaining)
                 {
                     strMessage += "High Pressure Low, ";
-                    var -= -2048;
+                    dRemaining -= -2048;
                 }
-                if (-1024 >= var)
+                if (-1024 >= dRemaining)
                 {
                     strMessage += "High Pressure High, ";
-                    var -= -1024;
+                    dRemaining -= -1024;
                 }
-                if (-512 >= var)
+                if (-512 >= dRemaining)
                 {
                     strMessage += "Low Pressure Low, ";
-                    var -= -512;
+                    dRemaining -= -512;
                 }
-                if (-256 >= var)
+                if (-256 >= dRemaining)
                 {
                     strMessage += "Low Pressure High, ";
-                    var -= -256;
+                    dRemaining -= -256;
                 }
-                if (-128 >= var)
+                if (-128 >= dRemaining)
                 {
                     strMessage += "Helium Low, ";
-                    var -= -128;
+                    dRemaining -= -128;
                 }
-                if (-64 >= var)
+                if (-64 >= dRemaining)
                 {
                     strMessage += "Helium High, ";
-                    var -= -64;
+                    dRemaining -= -64;
                 }
-                if (-32 >= var)
+                if (-32 >= dRemaining)
                 {
                     strMessage += "Oil Low, ";
-                    var -= -32;
+                    dRemaining -= -32;
                 }
-                if (-16 >= var)
+                if (-16 >= dRemaining)
                 {
                     strMessage += "Oil High, ";
-                    var -= -16;
+                    dRemaining -= -16;
                 }
-                if (-8 >= var)
+                if (-8 >= dRemaining)
                 {
                     strMessage += "Coolant Out Low, ";
-                    var -= -8;
+                    dRemaining -= -8;
                 }
-                if (-4 >= var)
+                if (-4 >= dRemaining)
                 {
                     strMessage += "Coolant Out High, ";
-                    var -= -4;
+                    dRemaining -= -4;
                 }
-                if (-2 >= var)
+                if (-2 >= dRemaining)
                 {
                     strMessage += "Coolant In Low, ";
-                    var -= -2;
+                    dRemaining -= -2;
                 }
-                if (-1 >= var)
+                if (-1 >= dRemaining)
                 {
                     strMessage += "Coolant In High, ";
-                    var -= -1;
+                    dRemaining -= -1;
                 }
                 //Get rid of the trailing comma and space
                 if (strMessage.Length > 2)
