@@ -133,7 +133,7 @@ namespace VirtualPanel_II
                     byteOutgoing = SMDPWrapper(SMDPCompressorStatus(ID));
                     byteIncoming = SendCommandGetReply(byteOutgoing, byteOutgoing.Length);
                     statusHolder.Running = SMDPExtractBool(ref byteIncoming);
-                    statusHolder.OperatingState = statusHolder.Running ? 3 : 0; // Running = 3  Off = 0
+                    statusHolder.OperatingState = statusHolder.Running ? OperatingState.OSRunning_Normally : OperatingState.OSReady_To_Start;
                 }
                 catch (System.Exception ex) { bStatusRead = false; }
                 #endregion

@@ -371,7 +371,7 @@ namespace VirtualPanel_II
 
             this.lblAmps.Content = string.Format("{0:0.0}", statusData.MotorCurrent);
 
-            this.btnOn.IsOn = ((2 == statusData.OperatingState) || (statusData.Running == true));
+            this.btnOn.IsOn = ((OperatingState.OSStarting == statusData.OperatingState) || (statusData.Running == true));
             this.btnOff.IsOn = (statusData.Running == false);
         }
 

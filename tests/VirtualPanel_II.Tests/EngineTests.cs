@@ -27,7 +27,7 @@ namespace VirtualPanel_II.Tests
         {
             return new Compressor
             {
-                OperatingState = 15, CoolantIn = 21.5, CoolantOut = 26.5, Oil = 38.5, Helium = 49.5,
+                OperatingState = OperatingState.OSRecovered_From_Error, CoolantIn = 21.5, CoolantOut = 26.5, Oil = 38.5, Helium = 49.5,
                 LowPressure = 95.5, LowPressureAverage = 95, HighPressure = 290.5, HighPressureAverage = 290,
                 DeltaPressure = 195, MotorCurrent = 12.75, HoursOfOperation = 1234.5, PressureScale = 1, TempScale = 2
             };
