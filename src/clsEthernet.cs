@@ -51,7 +51,7 @@ namespace VirtualPanel_II
             uint uValue;
             byte[] byteTemp = new byte[4];
 
-            m_ModbusTCP.ReadInputRegister((UInt16)(Byte)ID, (Byte)1, (UInt16)1, (UInt16)35, ref rawData);
+            m_ModbusTCP.ReadInputRegister((Byte)ID, 1, 1, 35, ref rawData);
 
             if ((null != rawData) && (67 < rawData.Length))
             {
@@ -295,9 +295,9 @@ namespace VirtualPanel_II
             bool bSent = false;
 
             Byte[] byteTemp = new Byte[2];
-            byteTemp[0] = ((Byte)0);
-            byteTemp[1] = ((Byte)1);
-            m_ModbusTCP.WriteSingleRegister((UInt16)0x03e7, (Byte)1, (UInt16)1, byteTemp);
+            byteTemp[0] = 0;
+            byteTemp[1] = 1;
+            m_ModbusTCP.WriteSingleRegister(0x03e7, 1, 1, byteTemp);
             bSent = true;
 
             return (bSent);
@@ -308,9 +308,9 @@ namespace VirtualPanel_II
             bool bSent = false;
 
             Byte[] byteTemp = new Byte[2];
-            byteTemp[0] = ((Byte)0);
-            byteTemp[1] = ((Byte)255);
-            m_ModbusTCP.WriteSingleRegister((UInt16)0x03e7, (Byte)1, (UInt16)1, byteTemp);
+            byteTemp[0] = 0;
+            byteTemp[1] = 255;
+            m_ModbusTCP.WriteSingleRegister(0x03e7, 1, 1, byteTemp);
             bSent = true;
 
             return (bSent);

@@ -226,21 +226,21 @@ namespace VirtualPanel_II
             List<byte> Packet = new List<byte>();
             Int32 checksum = 0;
             //put beginning of text character in beginning of packet
-            Packet.Add((byte)0x02);
+            Packet.Add(0x02);
             for (int x = 0; x < data.Length; x++)
             {
                 checksum += data[x];
 
                 switch (data[x])
                 {
-                    case 0x02: Packet.Add((byte)0x07);
-                        Packet.Add((byte)0x30);
+                    case 0x02: Packet.Add(0x07);
+                        Packet.Add(0x30);
                         break;
-                    case 0x0D: Packet.Add((byte)0x07);
-                        Packet.Add((byte)0x31);
+                    case 0x0D: Packet.Add(0x07);
+                        Packet.Add(0x31);
                         break;
-                    case 0x07: Packet.Add((byte)0x07);
-                        Packet.Add((byte)0x32);
+                    case 0x07: Packet.Add(0x07);
+                        Packet.Add(0x32);
                         break;
                     default: Packet.Add(data[x]);
                         break;
@@ -250,7 +250,7 @@ namespace VirtualPanel_II
             Packet.Add((byte)(0x30 + ((checksum & 0xf0) >> 4))); //Checksum mask
             Packet.Add((byte)(0x30 + (checksum & 0x0f)));
             //put end of text character in end of packet
-            Packet.Add((byte)0x0D); //13
+            Packet.Add(0x0D); //13
             byte[] ret = new byte[Packet.Count];
 
             for (int x = 0; x < Packet.Count; x++)
@@ -264,11 +264,11 @@ namespace VirtualPanel_II
         private byte[] SMDPUnwrapper(byte[] data)
         {
             List<byte> Buffer = new List<byte>();
-            if ((byte)0x02 != data[0])
+            if (0x02 != data[0])
             {
                 throw (new FormatException("Missing SMDP leading 0x02 char"));
             };
-            if ((byte)0x0D != data[data.Length - 1])
+            if (0x0D != data[data.Length - 1])
             {
                 throw (new FormatException("Missing SMDP trailing 0x0D char"));
             };
@@ -276,7 +276,7 @@ namespace VirtualPanel_II
             for (int x = 1; x < (data.Length - 3); x++)
             {
                 byte Temp = data[x];
-                if ((byte)0x07 == Temp)
+                if (0x07 == Temp)
                 {
                     Temp = data[x + 1];
                     switch (Temp)

@@ -69,7 +69,7 @@ namespace VirtualPanel_II
             uint uValue;
             byte[] byteTemp = new byte[4];
 
-            bStatusRead = m_ModbusRTU.ReadInputRegisters((Byte)ID, (Byte)1, (UInt16)35, ref rawData);
+            bStatusRead = m_ModbusRTU.ReadInputRegisters((Byte)ID, 1, 35, ref rawData);
 
 
                 #region Status
@@ -311,9 +311,9 @@ namespace VirtualPanel_II
             bool bSent = false;
 
             Byte[] byteTemp = new Byte[2];
-            byteTemp[0] = ((Byte)0);
-            byteTemp[1] = ((Byte)1);
-            bSent = m_ModbusRTU.WriteSingleRegister((Byte)m_iID, (Byte)1, byteTemp);
+            byteTemp[0] = 0;
+            byteTemp[1] = 1;
+            bSent = m_ModbusRTU.WriteSingleRegister((Byte)m_iID, 1, byteTemp);
 
             return (bSent);
         }
@@ -323,9 +323,9 @@ namespace VirtualPanel_II
             bool bSent = false;
 
             Byte[] byteTemp = new Byte[2];
-            byteTemp[0] = ((Byte)0);
-            byteTemp[1] = ((Byte)0xff);
-            bSent = m_ModbusRTU.WriteSingleRegister((Byte)m_iID, (Byte)1, byteTemp);
+            byteTemp[0] = 0;
+            byteTemp[1] = 0xff;
+            bSent = m_ModbusRTU.WriteSingleRegister((Byte)m_iID, 1, byteTemp);
 
             return (bSent);
         }

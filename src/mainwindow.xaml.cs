@@ -278,7 +278,7 @@ namespace VirtualPanel_II
             }
  
             // Only take action if the new Urgency is more than what is displayed
-            if ((int)m_eDisplayedFeedbackUrgency < (int)Urgency || (m_eDisplayedFeedbackUrgency == MessageUrgency.General))
+            if (m_eDisplayedFeedbackUrgency < Urgency || (m_eDisplayedFeedbackUrgency == MessageUrgency.General))
             {
                 // Set the Message 
                 this.lblFeedback.Background = new System.Windows.Media.SolidColorBrush(TheBackColor);

@@ -163,7 +163,7 @@ namespace ModbusRTU
 
       for (int pos = 0; pos < len; pos++)
       {
-        crc ^= (UInt16)buf[pos];          // XOR byte into least sig. byte of crc
+        crc ^= buf[pos];                  // XOR byte into least sig. byte of crc
 
         for (int i = 8; i != 0; i--)
         {    // Loop over each bit
