@@ -417,7 +417,6 @@ namespace VirtualPanel_II
         {
             // Let's prepare a Version node
 
-            System.Xml.XmlElement docElement = TheXmlDoc.DocumentElement;
             System.Xml.XmlElement NewVersionNode = TheXmlDoc.CreateElement("Version");// Create a new element node.
 
             Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
@@ -430,7 +429,6 @@ namespace VirtualPanel_II
         private void SaveCommSettings(ref System.Xml.XmlDocument TheXmlDoc)
         {
             // Generate the XML form the current settings
-            System.Xml.XmlElement docElement = TheXmlDoc.DocumentElement;
             System.Xml.XmlElement NewCommSettingsNode = TheXmlDoc.CreateElement("CommSettings");// Create a new element node.
             System.Xml.XmlElement NewCommType = TheXmlDoc.CreateElement("ConnectionType");// Create a new element node.
             System.Xml.XmlElement NewPortNode = TheXmlDoc.CreateElement("Port");// Create a new element node.

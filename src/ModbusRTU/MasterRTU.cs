@@ -158,8 +158,6 @@ namespace ModbusRTU
     private byte[] ModRTU_CRC(byte[] buf, int len)
     {
       UInt16 crc = 0xFFFF;
-      byte hi;
-      byte lo;
 
       for (int pos = 0; pos < len; pos++)
       {
@@ -176,11 +174,9 @@ namespace ModbusRTU
             crc >>= 1;                    // Just shift right
         }
       }
-      hi = 0xFF;
-      lo = 0xFF;
       byte[] rtnCRC = new byte[2];
-      rtnCRC[1] = hi = (byte)((crc >> 8) & 0xFF);   // compute crc
-      rtnCRC[0] = lo = (byte)(crc & 0xFF);
+      rtnCRC[1] = (byte)((crc >> 8) & 0xFF);   // compute crc
+      rtnCRC[0] = (byte)(crc & 0xFF);
 
       return rtnCRC;
     }
