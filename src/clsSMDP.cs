@@ -391,16 +391,16 @@ namespace VirtualPanel_II
 
         private Single SMDPExtractTempOrPressure(ref byte[] theData)
         {
-            Single lTemp = 0;
+            Single fValue = 0;
             try
             {
-                lTemp = 0x1000000 * theData[6];
-                lTemp += 0x10000 * theData[7];
-                lTemp += 0x100 * theData[8];
-                lTemp += theData[9];
+                fValue = 0x1000000 * theData[6];
+                fValue += 0x10000 * theData[7];
+                fValue += 0x100 * theData[8];
+                fValue += theData[9];
             }
             catch (System.Exception ex) { throw (new FormatException("Missing SMDP data bytes", ex)); }
-            return (lTemp);
+            return (fValue);
         }
 
         private bool SMDPExtractBool(ref byte[] theData)
