@@ -14,6 +14,7 @@ socat pty,raw,echo=0,link=/dev/ttyS-compressor pty,raw,echo=0,link=/dev/ttyS-pan
 socat_pid=$!
 trap 'kill $socat_pid 2>/dev/null' EXIT
 for i in $(seq 50); do [ -e /dev/ttyS-panel ] && break; sleep 0.1; done
+dotnet build
 status=0
-unshare -m sh -c 'mount -t tmpfs none /sys/class && dotnet test' || status=$?
+unshare -m sh -c 'mount -t tmpfs none /sys/class && dotnet test --no-build' || status=$?
 exit $status
